@@ -390,7 +390,7 @@ namespace VelneRel
 
             protected override bool OnStartup(Microsoft.VisualBasic.ApplicationServices.StartupEventArgs e)
             {
-                Log.Debug("Creating and initializing OurApp.");
+                OurApp.Log.Debug("Creating and initializing OurApp.");
                 OurApp app = new OurApp(e.CommandLine);
                 app.InitializeComponent();
                 app.Run();
@@ -401,7 +401,7 @@ namespace VelneRel
 
             protected override void OnStartupNextInstance(Microsoft.VisualBasic.ApplicationServices.StartupNextInstanceEventArgs eventArgs)
             {
-                Log.Debug("Starting second instance application.");
+                OurApp.Log.Debug("Starting second instance application.");
                 base.OnStartupNextInstance(eventArgs);
                 // Only the main window is brought up. The second instance's command line,
                 // including /startup, is ignored.

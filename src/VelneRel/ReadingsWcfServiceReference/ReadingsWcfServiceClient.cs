@@ -5,6 +5,7 @@ namespace VelneRel.ReadingsWcfServiceReference {
         public ReadingsWcfServiceClient() {
         }
         
+#if NETFRAMEWORK // .NET's WCF client (the tests) has no configuration file endpoints.
         public ReadingsWcfServiceClient(string endpointConfigurationName) : 
                 base(endpointConfigurationName) {
         }
@@ -16,6 +17,7 @@ namespace VelneRel.ReadingsWcfServiceReference {
         public ReadingsWcfServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(endpointConfigurationName, remoteAddress) {
         }
+#endif
         
         public ReadingsWcfServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) : 
                 base(binding, remoteAddress) {

@@ -1,0 +1,24 @@
+namespace VelneRel.ReadingsWcfServiceReference {
+    [System.CodeDom.Compiler.GeneratedCodeAttribute("System.Runtime.Serialization", "3.0.0.0")]
+    [System.Diagnostics.DebuggerStepThroughAttribute()]
+    [System.SerializableAttribute()]
+    [System.Runtime.Serialization.DataContractAttribute(Name="ScheduleStateResponse", Namespace="http://schemas.datacontract.org/2004/07/Sytato.Readings.WcfService.Contracts")]
+    public class ScheduleStateResponse : object, System.Runtime.Serialization.IExtensibleDataObject {
+        
+        [field: System.NonSerializedAttribute()]
+        [global::System.ComponentModel.BrowsableAttribute(false)]
+        public System.Runtime.Serialization.ExtensionDataObject ExtensionData { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public System.DateTime LastCompletedReadingStart { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public int ReadersBehindScheduleCount { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public int ReadersTotalCount { get; set; }
+        
+        [System.Runtime.Serialization.DataMemberAttribute()]
+        public int ReadingsCompleted { get; set; }
+    }
+}
