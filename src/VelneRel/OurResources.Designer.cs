@@ -9,7 +9,7 @@ namespace VelneRel {
     [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Resources.Tools.StronglyTypedResourceBuilder", "2.0.0.0")]
     [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
     [global::System.Runtime.CompilerServices.CompilerGeneratedAttribute()]
-    internal class OurResources {
+    public class OurResources {
         
         private static global::System.Resources.ResourceManager resourceMan;
         
@@ -23,7 +23,7 @@ namespace VelneRel {
         ///   Returns the cached ResourceManager instance used by this class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Resources.ResourceManager ResourceManager {
+        public static global::System.Resources.ResourceManager ResourceManager {
             get {
                 if (object.ReferenceEquals(resourceMan, null)) {
                     global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("VelneRel.OurResources", typeof(OurResources).Assembly);
@@ -38,7 +38,7 @@ namespace VelneRel {
         ///   resource lookups using this strongly typed resource class.
         /// </summary>
         [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
-        internal static global::System.Globalization.CultureInfo Culture {
+        public static global::System.Globalization.CultureInfo Culture {
             get {
                 return resourceCulture;
             }
@@ -48,9 +48,18 @@ namespace VelneRel {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Add entry.
+        /// </summary>
+        public static string AddJournalEntry {
+            get {
+                return ResourceManager.GetString("AddJournalEntry", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to The settings file was damaged and has been deleted. Please start VelneRel again..
         /// </summary>
-        internal static string ApplicationConfigurationError {
+        public static string ApplicationConfigurationError {
             get {
                 return ResourceManager.GetString("ApplicationConfigurationError", resourceCulture);
             }
@@ -59,7 +68,7 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to VelneRel.
         /// </summary>
-        internal static string ApplicationTitle {
+        public static string ApplicationTitle {
             get {
                 return ResourceManager.GetString("ApplicationTitle", resourceCulture);
             }
@@ -68,7 +77,7 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to VelneRel is still running here. Click this message to stop showing it..
         /// </summary>
-        internal static string BalloonText {
+        public static string BalloonText {
             get {
                 return ResourceManager.GetString("BalloonText", resourceCulture);
             }
@@ -77,16 +86,25 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to {0} characters remaining.
         /// </summary>
-        internal static string CharactersRemaining {
+        public static string CharactersRemaining {
             get {
                 return ResourceManager.GetString("CharactersRemaining", resourceCulture);
             }
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Comments.
+        /// </summary>
+        public static string Comments {
+            get {
+                return ResourceManager.GetString("Comments", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Done reading.
         /// </summary>
-        internal static string DoneReading {
+        public static string DoneReading {
             get {
                 return ResourceManager.GetString("DoneReading", resourceCulture);
             }
@@ -95,16 +113,70 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to Done reading (sign in to save your progress).
         /// </summary>
-        internal static string DoneReadingNotLoggedIn {
+        public static string DoneReadingNotLoggedIn {
             get {
                 return ResourceManager.GetString("DoneReadingNotLoggedIn", resourceCulture);
             }
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Help.
+        /// </summary>
+        public static string Help {
+            get {
+                return ResourceManager.GetString("Help", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Install now.
+        /// </summary>
+        public static string InstallNow {
+            get {
+                return ResourceManager.GetString("InstallNow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Your entry could not be added. Please try again..
+        /// </summary>
+        public static string JournalEntryFailed {
+            get {
+                return ResourceManager.GetString("JournalEntryFailed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Write in the journal.
+        /// </summary>
+        public static string JournalEntryHint {
+            get {
+                return ResourceManager.GetString("JournalEntryHint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Log in.
+        /// </summary>
+        public static string LogIn {
+            get {
+                return ResourceManager.GetString("LogIn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Log out.
+        /// </summary>
+        public static string LogOut {
+            get {
+                return ResourceManager.GetString("LogOut", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Exit.
         /// </summary>
-        internal static string NotifyIconExit {
+        public static string NotifyIconExit {
             get {
                 return ResourceManager.GetString("NotifyIconExit", resourceCulture);
             }
@@ -113,7 +185,7 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to Open.
         /// </summary>
-        internal static string NotifyIconOpen {
+        public static string NotifyIconOpen {
             get {
                 return ResourceManager.GetString("NotifyIconOpen", resourceCulture);
             }
@@ -122,16 +194,25 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to Run on startup.
         /// </summary>
-        internal static string NotifyIconRunOnStartup {
+        public static string NotifyIconRunOnStartup {
             get {
                 return ResourceManager.GetString("NotifyIconRunOnStartup", resourceCulture);
             }
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Open passage in study application.
+        /// </summary>
+        public static string OpenPassage {
+            get {
+                return ResourceManager.GetString("OpenPassage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Read later.
         /// </summary>
-        internal static string ReadLater {
+        public static string ReadLater {
             get {
                 return ResourceManager.GetString("ReadLater", resourceCulture);
             }
@@ -140,25 +221,52 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to Read now.
         /// </summary>
-        internal static string ReadNow {
+        public static string ReadNow {
             get {
                 return ResourceManager.GetString("ReadNow", resourceCulture);
             }
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Release notes.
+        /// </summary>
+        public static string ReleaseNotes {
+            get {
+                return ResourceManager.GetString("ReleaseNotes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Time to read.
         /// </summary>
-        internal static string ReminderTitle {
+        public static string ReminderTitle {
             get {
                 return ResourceManager.GetString("ReminderTitle", resourceCulture);
             }
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Retry connection.
+        /// </summary>
+        public static string RetryConnection {
+            get {
+                return ResourceManager.GetString("RetryConnection", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Retry schedule download.
+        /// </summary>
+        public static string RetryScheduleDownload {
+            get {
+                return ResourceManager.GetString("RetryScheduleDownload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Signing in....
         /// </summary>
-        internal static string SigningIn {
+        public static string SigningIn {
             get {
                 return ResourceManager.GetString("SigningIn", resourceCulture);
             }
@@ -167,9 +275,18 @@ namespace VelneRel {
         /// <summary>
         ///   Looks up a localized string similar to Signing out....
         /// </summary>
-        internal static string SigningOut {
+        public static string SigningOut {
             get {
                 return ResourceManager.GetString("SigningOut", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User name.
+        /// </summary>
+        public static string UserNameHint {
+            get {
+                return ResourceManager.GetString("UserNameHint", resourceCulture);
             }
         }
     }
