@@ -32,6 +32,7 @@ namespace VelneRel
 
         private readonly WorkItemThreadPool m_threadpool = new WorkItemThreadPool();
         private readonly object m_lockWork = new object();
+        private readonly Queue<Action> m_queueWork = new Queue<Action>();
         private readonly ObservableCollection<JournalEntry> m_collJournalEntries = new ObservableCollection<JournalEntry>();
         private readonly HashSet<string> m_setReminded = new HashSet<string>();
         private SynchronizationContext m_context;
@@ -145,6 +146,7 @@ namespace VelneRel
                     SetField(ref m_versionActive, value, "ActiveVersion");
                     QueueWork(() =>
                     {
+                        m_versionActive = value;
                         m_service.UpdateUserSettings(m_user, new StockUserSettings(value.Name, DateTime.UtcNow));
                         LoadActiveReadingContent();
                     });
@@ -455,26 +457,45 @@ namespace VelneRel
         }
 
         /// <summary>
-        /// Runs the work on the model's thread pool, one piece of work at a time.
+        /// Runs the work on the model's thread pool, one piece of work at a time in the order queued.
         /// </summary>
         private void QueueWork(Action work)
         {
-            m_threadpool.QueueUserWorkItem(state =>
+            lock (m_queueWork)
             {
+                m_queueWork.Enqueue(work);
+                if (m_queueWork.Count != 1)
+                    return;
+            }
+            m_threadpool.QueueUserWorkItem(state => RunWork());
+        }
+
+        private void RunWork()
+        {
+            Action work;
+            do
+            {
+                lock (m_queueWork)
+                    work = m_queueWork.Peek();
                 lock (m_lockWork)
                 {
-                    if (m_service == null)
-                        return;
                     try
                     {
-                        work();
+                        if (m_service != null)
+                            work();
                     }
                     catch (Exception e)
                     {
                         Log.Warn("Work failed: {0}", e);
                     }
                 }
-            });
+                lock (m_queueWork)
+                {
+                    m_queueWork.Dequeue();
+                    work = m_queueWork.Count != 0 ? m_queueWork.Peek() : null;
+                }
+            }
+            while (work != null);
         }
 
         private void Post(Action action)

@@ -101,6 +101,12 @@ namespace ReadingsStandIn
 						return Path.Combine(dir.FullName, ".certs");
 				}
 			}
+			// a build output outside the repository (--artifacts-path): the folder SSL_CERT_DIR trusts
+			foreach (var strDir in (Environment.GetEnvironmentVariable("SSL_CERT_DIR") ?? "").Split(':'))
+			{
+				if (strDir.Length != 0 && File.Exists(Path.Combine(strDir, "localhost.pem")) && File.Exists(Path.Combine(strDir, "localhost.key")))
+					return strDir;
+			}
 			throw new FileNotFoundException("No .certs/localhost.pem found: run stubs/ReadingsService/make-cert.sh");
 		}
 

@@ -329,6 +329,7 @@ namespace VelneRel.SmartClient
 								using (conn.BeginTransaction())
 								{
 									CacheAvailableVersionsResponse(conn, versions);
+									conn.CommitTransaction();
 								}
 							}
 							userValid.AvailableVersionsVersion = versions.DateModified;
