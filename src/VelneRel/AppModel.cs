@@ -386,7 +386,7 @@ namespace VelneRel
         private void LoadJournalEntries(ScheduleInfo schedule)
         {
             ReadOnlyCollection<JournalEntry> entries = m_service.GetJournalEntries(m_user, schedule.Id, DateTime.UtcNow.AddMonths(-1), c_nMaxJournalEntries);
-            // The list is refilled in one go; its reset scrolls the journal to the end.
+            // The list is refilled in one go; each entry added scrolls the journal to the end.
             Post(() =>
             {
                 m_collJournalEntries.Clear();

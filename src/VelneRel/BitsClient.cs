@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml;
@@ -36,6 +37,9 @@ namespace VelneRel
             Directory.CreateDirectory(this.m_strDataFolder);
         }
 
+        // Synchronized with RaiseDownloadCompleted, which a timer calls on a pool thread: both read, change and
+        // save the cache file.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void StartDownload(string strDisplayName, Uri uriSource, string strLocalPath, object objState)
         {
             if (strDisplayName == null)
@@ -123,6 +127,7 @@ namespace VelneRel
             }
             catch (COMException)
             {
+                ReleaseComObject(ref bitsManager);
                 this.RaiseDownloadCompleted(data, BitsDownloadState.Failed);
                 return;
             }
@@ -149,6 +154,7 @@ namespace VelneRel
             ReleaseComObject(ref bitsManager);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RaiseDownloadCompleted(DownloadData data, BitsDownloadState state)
         {
             DisposableUtility.Dispose(ref data.CheckProgressTimer);
@@ -193,6 +199,7 @@ namespace VelneRel
                 }
                 catch (XmlException)
                 {
+                    doc = null;
                 }
             }
 

@@ -36,11 +36,12 @@ namespace VelneRel
             if (!string.IsNullOrEmpty(strEntry))
             {
                 // The callback may run after the text box has been edited again. On success it
-                // clears whatever text is there then.
+                // clears the text only while it is still the submitted entry.
                 OurApp.Current.Model.AddJournalEntry(this.AddJournalEntryTextBox.Text, delegate (bool bEntryAdded) {
                     if (bEntryAdded)
                     {
-                        this.AddJournalEntryTextBox.Clear();
+                        if (this.AddJournalEntryTextBox.Text == strEntry)
+                            this.AddJournalEntryTextBox.Clear();
                         this.FailedEntryTextBlock.Visibility = Visibility.Collapsed;
                     }
                     else
@@ -92,18 +93,20 @@ namespace VelneRel
         {
             ScrollViewer viewer = (ScrollViewer) sender;
             viewer.ScrollToBottom();
+            // The listener of an earlier load is removed, so only the loaded viewer follows the list.
+            foreach (IWeakEventListener listener in this.m_listListeners)
+                System.Collections.Specialized.CollectionChangedEventManager.RemoveListener(OurApp.Current.Model.JournalEntries, listener);
+            this.m_listListeners.Clear();
             // The listener is held in a field because the weak event manager keeps only a weak
             // reference. Without the list it would be collected and stop firing.
             DelegateWeakEventListener<NotifyCollectionChangedEventArgs> item = new DelegateWeakEventListener<NotifyCollectionChangedEventArgs>((s,changeArgs) => {
-                if (changeArgs.Action != NotifyCollectionChangedAction.Add)
+                if (changeArgs.Action == NotifyCollectionChangedAction.Add)
                 {
                     viewer.ScrollToBottom();
                 }
                 return true;
             });
             this.m_listListeners.Add(item);
-            // Each time the template's ScrollViewer loads, one more listener is added to the list.
-            // None is ever removed.
             System.Collections.Specialized.CollectionChangedEventManager.AddListener(OurApp.Current.Model.JournalEntries, item);
         }
 

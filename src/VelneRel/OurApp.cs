@@ -196,12 +196,13 @@ namespace VelneRel
         }
 
         /// <summary>
-        /// Each call replaces the previous caller without cancelling it, so an earlier pending
-        /// one-hour callback can still fire. The callback clears the field after showing the
-        /// reminder, so a later DoneReading has nothing to cancel.
+        /// Each call cancels the previous pending caller, so only the latest one-hour callback
+        /// fires. The callback clears the field after showing the reminder, so a later
+        /// DoneReading has nothing to cancel.
         /// </summary>
         internal void ReadLater(ReminderModel model)
         {
+            this.CancelReadLaterCaller();
             this.m_callerReadLater = new DispatcherCaller(TimeSpan.FromHours(1.0), delegate {
                 Current.ActivateReminderWindow(model);
                 this.CancelReadLaterCaller();

@@ -142,6 +142,9 @@ namespace VelneRel.Tests
 			string strInstaller = Path.Combine(m_strDataFolder, "VelneRel", "Upgrades", "VelneRelSetup.msi");
 			Directory.CreateDirectory(Path.GetDirectoryName(strInstaller));
 			File.WriteAllBytes(strInstaller, new byte[] { 1 });
+			string strDownloads = Path.Combine(m_strDataFolder, "VelneRel", "Downloads");
+			Directory.CreateDirectory(strDownloads);
+			File.WriteAllText(Path.Combine(strDownloads, "Cache.xml"), "<cache><file uri="); // a truncated download cache is made anew
 
 			m_model.LoginGuestUser();
 

@@ -186,6 +186,26 @@ namespace VelneRel.Tests
 		}
 
 		[Fact]
+		public void StoredReadingTheServiceTurnsDown_LeavesSignInWorking_AndCallsFallBackToTheCache()
+		{
+			var culture = Culture.Current;
+			var service = CreateService(m_host);
+			var user = Keep(service.GetUserToken("Guest", ""));
+			var readings = service.GetActiveReadings(user, culture, c_strSchedule);
+			m_host.Stop();
+			Assert.Equal(1, service.MarkReadingAsReadForUser(user, c_strSchedule, Today(readings).StartTime).ReadingsCompleted);
+			user.Dispose();
+			service.Dispose();
+
+			var host = Keep(ReadingsServiceHost.Start(null, null, 0));
+			lock (host.Data)
+				host.Data.Schedules.First(s => s.Id == c_strSchedule).Days = 0; // the service has no such reading now
+			service = CreateService(host);
+			user = Keep(service.GetUserToken("Guest", ""));
+			Assert.Equal(readings.Select(r => r.Id), service.GetActiveReadings(user, culture, c_strSchedule).Select(r => r.Id));
+		}
+
+		[Fact]
 		public void CacheOfAnotherSchemaVersion_IsMadeAnew()
 		{
 			var strPath = Path.Combine(m_strFolder, "SmartClientCache.db");

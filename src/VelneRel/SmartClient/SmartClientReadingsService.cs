@@ -196,7 +196,14 @@ namespace VelneRel.SmartClient
 			var user = GetLiveUserToken(strUserName, strPassword);
 			if (user != null)
 			{
-				SynchronizeOfflineContent(user);
+				try
+				{
+					SynchronizeOfflineContent(user);
+				}
+				catch (InvalidOperationException)
+				{
+					// The readings that did not upload stay stored for the next connection.
+				}
 				return user;
 			}
 			return GetCachedUserToken(strUserName, strPassword);
@@ -295,7 +302,7 @@ namespace VelneRel.SmartClient
 					}
 
 					// Latest Client Information
-					if (changes.LatestClientVersion != null && changes.LatestClientVersion > userValid.LatestClientVersion && userValid.IsConnected)
+					if (changes.LatestClientVersion != null && changes.LatestClientVersion.CompareTo(userValid.LatestClientVersion) > 0 && userValid.IsConnected)
 					{
 						ClientUpgradeInfo info = null;
 						try
@@ -375,7 +382,7 @@ namespace VelneRel.SmartClient
 				try
 				{
 					UserProfile profile = LiveExecute(() => GetLiveUserProfile(userValid));
-					cached = profile;
+					cached = profile ?? cached;
 				}
 				catch (InvalidOperationException)
 				{
@@ -901,12 +908,25 @@ namespace VelneRel.SmartClient
 						catch (InvalidOperationException)
 						{
 						}
+						catch (TimeoutException)
+						{
+						}
+						catch (CommunicationException)
+						{
+						}
 
+						// Abort, not Close: a client that failed is faulted, and Close would throw.
 						if (client != null)
-							client.Close();
+							client.Abort();
 
-						if (IsConnected)
-							m_service.SynchronizeOfflineContent(this);
+						try
+						{
+							if (IsConnected)
+								m_service.SynchronizeOfflineContent(this);
+						}
+						catch (InvalidOperationException)
+						{
+						}
 					}
 				}
 				else
@@ -965,10 +985,14 @@ namespace VelneRel.SmartClient
 			}
 			catch (TimeoutException e)
 			{
+				if (client != null)
+					client.Abort();
 				Log.Warn("Unable to get a valid user token from the server: {0}", e);
 			}
 			catch (CommunicationException e)
 			{
+				if (client != null)
+					client.Abort();
 				Log.Warn("Unable to get a valid user token from the server: {0}", e);
 			}
 
@@ -1026,7 +1050,7 @@ namespace VelneRel.SmartClient
 				user.UserProfileVersion = info.LastModified;
 			}
 
-			return new StockUserProfile(info.DisplayName, new StockLocation(info.DisplayLocation.CountryCode, info.DisplayLocation.State, info.DisplayLocation.City), info.ImageToken, info.LastModified);
+			return info == null ? null : new StockUserProfile(info.DisplayName, new StockLocation(info.DisplayLocation.CountryCode, info.DisplayLocation.State, info.DisplayLocation.City), info.ImageToken, info.LastModified);
 		}
 
 		private AvailableSchedules GetLiveAvailableSchedules(OurUserToken user, Culture culture)
@@ -1839,9 +1863,9 @@ namespace VelneRel.SmartClient
 			var userValid = GetValidUser(user);
 			if (userValid.IsConnected)
 			{
-				SynchronizeOfflineContent(userValid);
 				try
 				{
+					SynchronizeOfflineContent(userValid);
 					return LiveExecute(() => fnLiveMethod(userValid));
 				}
 				catch (InvalidOperationException)

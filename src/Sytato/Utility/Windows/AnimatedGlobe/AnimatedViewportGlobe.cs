@@ -237,6 +237,11 @@ namespace Sytato.Utility.Windows.AnimatedGlobe
                     var gmOld = m_mgLocations.Children[nOldIndex] as GeometryModel3D;
                     gmOld.Transform = GetLocationTransform(locOld, TransformOptions.None);
                 }
+                else if (m_mgLocations.Children.Count > GlobeLocations.Count)
+                {
+                    // The old selection was not in the collection: remove its own marker, the last one.
+                    m_mgLocations.Children.RemoveAt(m_mgLocations.Children.Count - 1);
+                }
 
                 // Animate scale of new location.
                 int nNewIndex = GlobeLocations.IndexOf(locNew);
@@ -259,8 +264,8 @@ namespace Sytato.Utility.Windows.AnimatedGlobe
                 }
 
                 // Travel starts from the old location. When there was none, it starts from the
-                // current rotation angles.
-                double fLatitudeOld = m_rotateLatitude.Angle;
+                // current rotation angles; the latitude rotation is the negated latitude.
+                double fLatitudeOld = -m_rotateLatitude.Angle;
                 double fLongitudeOld = m_rotateLongitude.Angle;
                 if (locOld != null)
                 {
@@ -372,20 +377,22 @@ namespace Sytato.Utility.Windows.AnimatedGlobe
                 // This is the time the steady spin needs to get from the current angle to -180.
                 // For example, 90° with 60 s per turn gives 60/360 × 270 = 45 s.
                 tsRestartGlobeRotation = TimeSpan.FromSeconds((GlobeRotationDuration.TotalSeconds / 360) * (m_rotateLongitude.Angle + c_fRotateStart));
+                // Composed after the move, so the run-down takes over from where the move ends.
                 m_rotateLongitude.BeginAnimation(AxisAngleRotation3D.AngleProperty,
                     (DoubleAnimation)SetDesiredFrameRate(new DoubleAnimation(c_fRotateEnd, tsRestartGlobeRotation) { BeginTime = ts }, 10).GetAsFrozen(),
-                    HandoffBehavior.SnapshotAndReplace);
+                    HandoffBehavior.Compose);
             }
 
             // Starts once the move and the run-down to -180 are over. It runs at 10 fps, which is
-            // enough for the slow spin.
+            // enough for the slow spin. After a move it is composed too, so the move and the
+            // run-down are not discarded.
             DoubleAnimation aRotate = (DoubleAnimation)SetDesiredFrameRate(new DoubleAnimation(c_fRotateStart, c_fRotateEnd, GlobeRotationDuration)
             {
                 RepeatBehavior = RepeatBehavior.Forever,
                 BeginTime = tsRestartGlobeRotation + ts,
             }, 10).GetAsFrozen();
             m_rotateLongitude.BeginAnimation(AxisAngleRotation3D.AngleProperty,
-                aRotate, HandoffBehavior.SnapshotAndReplace);
+                aRotate, ts > TimeSpan.Zero ? HandoffBehavior.Compose : HandoffBehavior.SnapshotAndReplace);
         }
         #endregion
 
@@ -424,11 +431,11 @@ namespace Sytato.Utility.Windows.AnimatedGlobe
                 collOld.CollectionChanged -= GlobeLocations_CollectionChanged;
             }
 
+            // Clear old locations
+            m_mgLocations.Children.Clear();
+
             if (collNew != null)
             {
-                // Clear old locations
-                m_mgLocations.Children.Clear();
-
                 collNew.CollectionChanged += GlobeLocations_CollectionChanged;
 
                 AddLocationsGeometry(collNew);
@@ -612,15 +619,29 @@ namespace Sytato.Utility.Windows.AnimatedGlobe
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
-                    // Each new item is appended to the end of the marker list.
-                    AddLocationsGeometry(e.NewItems);
+                    // Each new item goes in at its index, so the markers keep the collection's
+                    // order, and a selection's own marker stays last.
+                    for (int i = 0; i < e.NewItems.Count; i++)
+                    {
+                        m_mgLocations.Children.Insert(e.NewStartingIndex + i, CreateGeometryForLocation((GlobeLocation)e.NewItems[i]));
+                    }
                     break;
 
-                // These actions leave the markers unchanged.
+                // The markers follow the collection, so an index into it is an index of its marker.
                 case NotifyCollectionChangedAction.Replace:
+                    m_mgLocations.Children[e.NewStartingIndex] = CreateGeometryForLocation((GlobeLocation)e.NewItems[0]);
+                    break;
                 case NotifyCollectionChangedAction.Remove:
+                    m_mgLocations.Children.RemoveAt(e.OldStartingIndex);
+                    break;
                 case NotifyCollectionChangedAction.Move:
+                    var gmMoved = m_mgLocations.Children[e.OldStartingIndex];
+                    m_mgLocations.Children.RemoveAt(e.OldStartingIndex);
+                    m_mgLocations.Children.Insert(e.NewStartingIndex, gmMoved);
+                    break;
                 case NotifyCollectionChangedAction.Reset:
+                    m_mgLocations.Children.Clear();
+                    AddLocationsGeometry((IEnumerable)sender);
                     break;
             }
         }
