@@ -20,7 +20,7 @@ namespace VelneRel
         private static readonly Logger Log = LogManager.GetLogger("MainWindow");
         private List<IWeakEventListener> m_listListeners = new List<IWeakEventListener>();
         /// <summary>
-        /// The limit on the character counter is written inline in the TextChanged handler below.
+        /// The character counter shows only within this many characters of the text box's MaxLength.
         /// </summary>
         private const int c_nRemainingCharLimit = 50;
 
@@ -57,7 +57,7 @@ namespace VelneRel
             int length = this.AddJournalEntryTextBox.Text.Length;
             // The counter appears only within the last 50 characters. For example, with MaxLength
             // 500 it shows from 451 characters on, reading 49 at 451.
-            if (length > (this.AddJournalEntryTextBox.MaxLength - 50))
+            if (length > (this.AddJournalEntryTextBox.MaxLength - c_nRemainingCharLimit))
             {
                 this.CommentLimitTextBlock.Visibility = Visibility.Visible;
                 this.CommentLimitTextBlock.Text = Culture.Current.Format(OurResources.CharactersRemaining, this.AddJournalEntryTextBox.MaxLength - length);
@@ -115,46 +115,45 @@ namespace VelneRel
             AppModel model = OurApp.Current.Model;
             if ((model.ActiveReading != null) && (model.ActiveReading.Reference != null))
             {
-            string strReference = model.ActiveReading.Reference;
-            Dispatcher dispatcher = this.Dispatcher;
-            // COM activation and starting the external program can take seconds, so they run on
-            // the pool thread rather than the UI thread.
-            OurApp.Current.Work.QueueUserWorkItem(delegate (object state) {
-                ILbxWindowState application;
-                // -1 is ASFW_ANY. It lets the launched program take the foreground, which Windows
-                // would otherwise refuse because this process owns it.
-                UnsafeNativeMethods.AllowSetForegroundWindow(-1);
-                using (MouseUtility.OverrideCursor(Cursors.AppStarting, dispatcher))
-                {
-                application = null;
-                    try
+                string strReference = model.ActiveReading.Reference;
+                Dispatcher dispatcher = this.Dispatcher;
+                // COM activation and starting the external program can take seconds, so they run on
+                // the pool thread rather than the UI thread.
+                OurApp.Current.Work.QueueUserWorkItem(delegate (object state) {
+                    // -1 is ASFW_ANY. It lets the launched program take the foreground, which Windows
+                    // would otherwise refuse because this process owns it.
+                    UnsafeNativeMethods.AllowSetForegroundWindow(-1);
+                    using (MouseUtility.OverrideCursor(Cursors.AppStarting, dispatcher))
                     {
-                        // A running instance is reused. GetActiveObject throws COMException when
-                        // none is registered, and that case falls through to creating one.
-                        application = (ILbxWindowState) Marshal.GetActiveObject("SytatoDLS.LbxApplication");
+                        ILbxWindowState application = null;
+                        try
+                        {
+                            // A running instance is reused. GetActiveObject throws COMException when
+                            // none is registered, and that case falls through to creating one.
+                            application = (ILbxWindowState) Marshal.GetActiveObject("SytatoDLS.LbxApplication");
+                        }
+                        catch (COMException)
+                        {
+                        }
+                        if (application == null)
+                        {
+                            Type typeFromProgID = Type.GetTypeFromProgID("SytatoDLS.LbxApplication");
+                            application = (ILbxWindowState) Activator.CreateInstance(typeFromProgID);
+                            application.SetState(UtilWindowStateFlags.utilWindowStateVisible, UtilWindowStateFlags.utilWindowStateVisible);
+                        }
+                        // The current minimized bit is passed back in the value so activating does not
+                        // change whether the window is minimized.
+                        application.SetState(UtilWindowStateFlags.utilWindowStateActive | application.GetState(UtilWindowStateFlags.utilWindowStateMinimized), UtilWindowStateFlags.utilWindowStateActive);
+                        // A reference may hold several passages separated by semicolons. The first is
+                        // opened directly and all of them go to the passage guide, joined by spaces.
+                        string[] astrSegments = strReference.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (astrSegments.Length > 0)
+                        {
+                            ((ILbxExecuteCommand) application).ExecuteCommand(string.Format("keylink|ref={0}", astrSegments[0]), IntPtr.Zero);
+                            ((ILbxExecuteCommand) application).ExecuteCommand(string.Format("report|name=ReportPassageGuide|action=none|passage={0}", StringUtility.Join(" ", astrSegments)), IntPtr.Zero);
+                        }
                     }
-                    catch (COMException)
-                    {
-                    }
-                    if (application == null)
-                    {
-                    Type typeFromProgID = Type.GetTypeFromProgID("SytatoDLS.LbxApplication");
-                        application = (ILbxWindowState) Activator.CreateInstance(typeFromProgID);
-                        application.SetState(UtilWindowStateFlags.utilWindowStateVisible, UtilWindowStateFlags.utilWindowStateVisible);
-                    }
-                    // The current minimized bit is passed back in the value so activating does not
-                    // change whether the window is minimized.
-                    application.SetState(UtilWindowStateFlags.utilWindowStateActive | application.GetState(UtilWindowStateFlags.utilWindowStateMinimized), UtilWindowStateFlags.utilWindowStateActive);
-                // A reference may hold several passages separated by semicolons. The first is
-                // opened directly and all of them go to the passage guide, joined by spaces.
-                string[] astrSegments = strReference.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (astrSegments.Length > 0)
-                    {
-                        ((ILbxExecuteCommand) application).ExecuteCommand(string.Format("keylink|ref={0}", astrSegments[0]), IntPtr.Zero);
-                        ((ILbxExecuteCommand) application).ExecuteCommand(string.Format("report|name=ReportPassageGuide|action=none|passage={0}", StringUtility.Join(" ", astrSegments)), IntPtr.Zero);
-                    }
-                }
-            });
+                });
             }
         }
 
