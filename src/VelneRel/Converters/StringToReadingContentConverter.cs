@@ -19,9 +19,9 @@ namespace VelneRel.Converters
             if (!string.IsNullOrEmpty(strXamlContent))
             {
                 using (TextReader reader = new StringReader(strXamlContent))
-                using (XmlReader context = XmlReader.Create(reader))
+                using (XmlReader xmlReader = XmlReader.Create(reader))
                 {
-                    FlowDocument t = (FlowDocument)XamlReader.Load(context);
+                    FlowDocument document = (FlowDocument)XamlReader.Load(xmlReader);
                     var button = new Button();
                     button.Content = OurApp.Current.Model.IsGuestUser ? OurResources.DoneReadingNotLoggedIn : OurResources.DoneReading;
                     button.SetResourceReference(Button.StyleProperty, "DoneReadingStyle");
@@ -31,11 +31,11 @@ namespace VelneRel.Converters
                             OurApp.Current.Model.DoneReadingActiveReading();
                         };
 
-                    var p = new Paragraph();
-                    p.Inlines.Add(button);
+                    var paragraph = new Paragraph();
+                    paragraph.Inlines.Add(button);
 
-                    t.Blocks.Add(p);
-                    return (FlowDocument)t;
+                    document.Blocks.Add(paragraph);
+                    return document;
                 }
             }
             return null;

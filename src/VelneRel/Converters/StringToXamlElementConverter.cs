@@ -17,9 +17,9 @@ namespace VelneRel.Converters
             if (!string.IsNullOrEmpty(strXamlContent))
             {
                 using (TextReader reader = new StringReader(strXamlContent))
-                using (XmlReader context = XmlReader.Create(reader))
+                using (XmlReader xmlReader = XmlReader.Create(reader))
                 {
-                    return XamlReader.Load(context);
+                    return XamlReader.Load(xmlReader);
                 }
             }
             return null;
