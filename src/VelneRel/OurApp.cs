@@ -124,7 +124,7 @@ namespace VelneRel
             {
                 this.m_winReminder = new ReminderWindow();
                 this.m_winReminder.Closing += new CancelEventHandler(this.ReminderWindow_Closing);
-            ((FrameworkElement) this.m_winReminder).DataContext = model;
+                this.m_winReminder.DataContext = model;
             }
             if (this.m_winReminder.Visibility != Visibility.Visible)
             {
@@ -142,11 +142,9 @@ namespace VelneRel
             Log.Debug("Activating main window.");
             if (this.m_winMain == null)
             {
-            MainWindow main  = 
-                new MainWindow();
-            main.DataContext = this.m_model;
-            main.Closing += new CancelEventHandler(this.MainWindow_Closing);
-            this.m_winMain = main;
+                this.m_winMain = new MainWindow();
+                this.m_winMain.DataContext = this.m_model;
+                this.m_winMain.Closing += new CancelEventHandler(this.MainWindow_Closing);
             }
             if (this.m_winMain.Visibility != Visibility.Visible)
             {
@@ -166,19 +164,19 @@ namespace VelneRel
         /// </summary>
         private static void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
-            string item;
+            string strMessage;
             // ExceptionObject can be any object thrown by non-CLS code, so only a real Exception
             // has a Message.
             if (e.ExceptionObject is Exception)
             {
-                item = ((Exception) e.ExceptionObject).Message;
+                strMessage = ((Exception) e.ExceptionObject).Message;
             }
             else
             {
-                item = e.ToString();
+                strMessage = e.ToString();
             }
             Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            Log.Error("An unhandled exception was thrown for version {0}. {1}", version, item);
+            Log.Error("An unhandled exception was thrown for version {0}. {1}", version, strMessage);
         }
 
         internal void LoginCurrentUser()
