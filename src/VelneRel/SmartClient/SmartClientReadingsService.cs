@@ -347,23 +347,23 @@ namespace VelneRel.SmartClient
 					// Available Schedules
 					if (userValid.AvailableSchedulesVersion < changes.AvailableSchedulesVersion && userValid.IsConnected)
 					{
-						AvailableSchedules schedWindows = null;
+						AvailableSchedules availableSchedules = null;
 						try
 						{
-							schedWindows = LiveExecute(() => GetLiveAvailableSchedules(userValid, culture));
+							availableSchedules = LiveExecute(() => GetLiveAvailableSchedules(userValid, culture));
 						}
 						catch (InvalidOperationException)
 						{
 						}
 
 						var handler = AvailableSchedulesChanged;
-						if (schedWindows != null && handler != null)
-							handler(this, new AvailableSchedulesChangedEventArgs(schedWindows));
+						if (availableSchedules != null && handler != null)
+							handler(this, new AvailableSchedulesChangedEventArgs(availableSchedules));
 					}
 
-					var handler2 = AvailableVersionsChanged;
-					if (bAvailableVersionsChanged && handler2 != null)
-						handler2(this, new EventArgs());
+					var handlerVersions = AvailableVersionsChanged;
+					if (bAvailableVersionsChanged && handlerVersions != null)
+						handlerVersions(this, new EventArgs());
 				}
 			}
 		}
@@ -1748,11 +1748,11 @@ namespace VelneRel.SmartClient
 							DateTime dtTimePosted = records.GetValue<DateTime>(4);
 							string strMessageText = records.GetValue<string>(5);
 							string strImageToken = records.GetValue<string>(6);
-							float lLocationLongitude = records.GetValue<float>(7);
-							float lLocationLatitude = records.GetValue<float>(8);
+							float rLocationLongitude = records.GetValue<float>(7);
+							float rLocationLatitude = records.GetValue<float>(8);
 							int nStatus = records.GetValue<int>(9);
 							listEntries.Add(new StockJournalEntry(strUserDisplayName, new StockLocation(strCountryCode, strState, strCity),
-								ScheduleReaderFromCachedData(lLocationLatitude, lLocationLongitude, nStatus), dtTimePosted, strMessageText, strImageToken));
+								ScheduleReaderFromCachedData(rLocationLatitude, rLocationLongitude, nStatus), dtTimePosted, strMessageText, strImageToken));
 						}
 					}
 				}
